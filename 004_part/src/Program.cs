@@ -16,8 +16,8 @@ public class FileEntry
 
 public static class Program
 {
-    private const string ManifestUrl = "https://www.briredor.com/client/manifest.json";
-    private const string BaseUrl = "https://www.briredor.com/client";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("BRIREDOR_BASE_URL") ?? "https://www.briredor.com/client";
+    private static readonly string ManifestUrl = BaseUrl + "/manifest.json";
     private const int TimeoutMinutes = 120;
     private const int RetryCount = 5;
     private const int BufferSize = 1024 * 1024;
