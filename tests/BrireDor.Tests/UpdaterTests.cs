@@ -98,7 +98,8 @@ public class UpdaterTests : IDisposable
     [InlineData("{\"files\": [{\"path\": \"../readme.txt\"}]}")]
     [InlineData("{\"files\": []}")]
     [InlineData("not json")]
-    public void A_bad_manifest_or_an_unsafe_path_is_fatal(string badManifest)
+    [InlineData("{\"files\": [{\"path\": \"not-on-the-server.txt\"}]}")]
+    public void A_bad_manifest_an_unsafe_path_or_a_failed_download_is_fatal(string badManifest)
     {
         manifest = badManifest;
         var target = Path.Combine(dir, "Client");
