@@ -35,8 +35,7 @@ public class BootstrapTests : IDisposable
     {
         bootstrap = Run.Start("mono", new(), Path.Combine(root, "Debug", "net48", "Bootstrap.exe"));
         if (boxKey != null) Run.Press("BrireDor", boxKey);
-        Assert.True(bootstrap.WaitForExit(60000));
-        return bootstrap.ExitCode;
+        return Run.ExitCode(bootstrap);
     }
 
     [Fact]

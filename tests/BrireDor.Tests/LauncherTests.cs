@@ -33,12 +33,6 @@ public class LauncherTests : IDisposable
     private void Launcher(params string[] args) => launcher =
         Run.Start("mono", new() { ["HOME"] = home }, new[] { Path.Combine(launcherDir, "Launcher.exe") }.Concat(args).ToArray());
 
-    private int Ended()
-    {
-        Assert.True(launcher!.WaitForExit(60000));
-        return launcher.ExitCode;
-    }
-
     [Fact]
     public void A_saved_folder_is_written_down_and_the_core_gets_the_arguments_intact()
     {
@@ -48,7 +42,7 @@ public class LauncherTests : IDisposable
 
         Launcher("a\"b", "C:\\dir\\", "two words");
 
-        Assert.Equal(0, Ended());
+        Assert.Equal(0, Run.ExitCode(launcher!));
         // The core inherits the output, so this reads to the end of both programs.
         Assert.Equal("[a\"b]\n[C:\\dir\\]\n[two words]\n", launcher!.StandardOutput.ReadToEnd());
         Assert.Equal(clientRoot, File.ReadAllText(Path.Combine(launcherDir, "install.path.txt")));
@@ -65,7 +59,7 @@ public class LauncherTests : IDisposable
         Launcher();
         Run.Press("Browse For Folder", key);
 
-        Assert.Equal(code, Ended());
+        Assert.Equal(code, Run.ExitCode(launcher!));
         // OK takes the suggested folder, HOME/Games/BrireDor; a cancelled dialog saves nothing.
         if (code == 0) Assert.Contains(Path.Combine(home, "Games", "BrireDor"), File.ReadAllText(userConfig));
         else Assert.False(File.Exists(userConfig));
@@ -80,6 +74,6 @@ public class LauncherTests : IDisposable
         Launcher();
         Run.Press("BrireDor", "Return");
 
-        Assert.Equal(3, Ended());
+        Assert.Equal(3, Run.ExitCode(launcher!));
     }
 }

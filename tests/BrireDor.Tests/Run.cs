@@ -64,6 +64,13 @@ internal static class Run
         Assert.True(shown, "no window " + title);
     }
 
+    /// <summary>The exit code of a program that must end within a minute.</summary>
+    public static int ExitCode(Process program)
+    {
+        Assert.True(program.WaitForExit(60000));
+        return program.ExitCode;
+    }
+
     public static bool Eventually(Func<bool> condition)
     {
         for (var i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);

@@ -16,6 +16,7 @@ public class UpdaterTests : IDisposable
     };
 
     private readonly string dir = Run.TempDir();
+    private readonly string target;
     private readonly HttpListener server = new();
     private readonly string baseUrl;
     private string manifest = JsonSerializer.Serialize(new
@@ -25,6 +26,7 @@ public class UpdaterTests : IDisposable
 
     public UpdaterTests()
     {
+        target = Path.Combine(dir, "Client");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -54,15 +56,13 @@ public class UpdaterTests : IDisposable
         env["BRIREDOR_BASE_URL"] = baseUrl;
         using var updater = Run.Start("dotnet", env, new[] { Path.Combine(Run.Output("004_part", "net10.0"), "UpdaterCore.dll") }.Concat(args).ToArray());
         var output = updater.StandardOutput.ReadToEnd();
-        Assert.True(updater.WaitForExit(60000));
-        return (updater.ExitCode, output);
+        return (Run.ExitCode(updater), output);
     }
 
     [Fact]
     public void Self_test_prints_its_lines_and_touches_nothing()
     {
         server.Close();
-        var target = Path.Combine(dir, "Client");
 
         var (code, output) = Updater(new(), "--self-test", "--target", target);
 
@@ -74,7 +74,6 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void Update_downloads_what_is_missing_or_wrong_and_skips_what_is_valid()
     {
-        var target = Path.Combine(dir, "Client");
 
         var (code, output) = Updater(new(), "--target", target);
         Assert.Equal(0, code);
@@ -102,7 +101,6 @@ public class UpdaterTests : IDisposable
     public void A_bad_manifest_an_unsafe_path_or_a_failed_download_is_fatal(string badManifest)
     {
         manifest = badManifest;
-        var target = Path.Combine(dir, "Client");
 
         var (code, output) = Updater(new(), "--target", target);
 
