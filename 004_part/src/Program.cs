@@ -208,6 +208,7 @@ public static class Program
             // The temporary file sits beside dst, so the final move stays within the same
             // directory and dst is untouched until verification succeeds.
             var tmp = dst + ".download";
+            var doneBefore = getDone();
 
             try
             {
@@ -298,6 +299,8 @@ public static class Program
             catch (Exception ex)
             {
                 last = ex;
+                // The failed attempt's bytes are taken back, so the retry does not count them twice.
+                addDone(doneBefore - getDone());
 
                 Console.WriteLine("FILE_RETRY=" + rel);
                 Console.WriteLine("FILE_RETRY_ERROR=" + ex.Message);
@@ -426,11 +429,12 @@ public static class Program
 
     private static string SafeRel(string path)
     {
-        // Backslashes become '/' and leading slashes are stripped, so Path.Combine in Main never
-        // sees a rooted path that would replace target.
+        // Backslashes become '/' and leading slashes are stripped, and a path still rooted (a drive
+        // letter on Windows) is refused, so Path.Combine in Main never sees a rooted path that
+        // would replace target.
         path = path.Replace("\\", "/").TrimStart('/');
 
-        if (path.Contains("../") || path.Contains("..\\") || path == "..")
+        if (Path.IsPathRooted(path) || path.Contains("../") || path.Contains("..\\") || path == "..")
             throw new Exception("Path inseguro no manifest: " + path);
 
         return path;
