@@ -74,7 +74,6 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void Update_downloads_what_is_missing_or_wrong_and_skips_what_is_valid()
     {
-
         var (code, output) = Updater(new(), "--target", target);
         Assert.Equal(0, code);
         Assert.Contains("FILES_DOWNLOADED=2\n", output);
