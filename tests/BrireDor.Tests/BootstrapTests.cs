@@ -17,7 +17,7 @@ public class BootstrapTests : IDisposable
         ticket = Path.Combine(root, "runtime", "play.token.json");
         mark = Path.Combine(root, "game.started");
         // The launcher root is two folders above the one that holds Bootstrap.exe.
-        Run.CopyOf(Run.Output("002_part", "net48"), Path.Combine(root, "Debug", "net48"));
+        Run.CopyOf(Run.Output("Bootstrap", "net48"), Path.Combine(root, "Debug", "net48"));
         Run.Script(Path.Combine(client, "system", "L2.exe"), "pwd > '" + mark + "'");
         Directory.CreateDirectory(Path.GetDirectoryName(ticket)!);
     }

@@ -12,7 +12,7 @@ public class LauncherTests : IDisposable
 
     public LauncherTests()
     {
-        launcherDir = Run.CopyOf(Run.Output("003_part", "net48"), Path.Combine(home, "launcher"));
+        launcherDir = Run.CopyOf(Run.Output("Launcher", "net48"), Path.Combine(home, "launcher"));
         userConfig = Path.Combine(home, ".local", "share", "BrireDor", "launcher.user.json");
     }
 

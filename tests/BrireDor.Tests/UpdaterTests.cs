@@ -54,7 +54,7 @@ public class UpdaterTests : IDisposable
     private (int Code, string Output) Updater(Dictionary<string, string> env, params string[] args)
     {
         env["BRIREDOR_BASE_URL"] = baseUrl;
-        using var updater = Run.Start("dotnet", env, new[] { Path.Combine(Run.Output("004_part", "net10.0"), "UpdaterCore.dll") }.Concat(args).ToArray());
+        using var updater = Run.Start("dotnet", env, new[] { Path.Combine(Run.Output("UpdaterCore", "net10.0"), "UpdaterCore.dll") }.Concat(args).ToArray());
         var output = updater.StandardOutput.ReadToEnd();
         return (Run.ExitCode(updater), output);
     }
